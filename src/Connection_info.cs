@@ -14,6 +14,7 @@ internal class Connection_info
 
 	public static string StationID { get; set; } = null;
 	public static string Key_file { get; set; } = null;
+	public static string Api_url { get; set; } = "https://tp.tax.gov.ir/req/api/";
 
 
 

@@ -1,4 +1,4 @@
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using System.Data;
 using System.Data.SqlTypes;
 using Microsoft.Win32;
@@ -59,12 +59,12 @@ namespace samane_send2
         public static bool check_trial()
         {
             bool trial = false;
-            if (File.Exists(Application.StartupPath + "lic.DLL"))
+            if (File.Exists(Path.Combine(Application.StartupPath, "lic.DLL")))
             {
                 encrypt ec = new();
                 string tr = ec.HashPasword(Connection_info.StationID + Connection_info.StationID);
 
-				string trs = File.ReadLines(Application.StartupPath + "lic.DLL").ToList()[0];
+				string trs = File.ReadLines(Path.Combine(Application.StartupPath, "lic.DLL")).ToList()[0];
 
 				if (tr.Equals(trs))
 				{ trial = true; }

@@ -1,4 +1,4 @@
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,9 @@ namespace samane_send2
 
 
 			Connection_info.StationID = strings[3];
+
+			if (strings.Count > 4)
+				Connection_info.Api_url = strings[4];
 		
 		}
 
@@ -62,7 +65,7 @@ namespace samane_send2
 				}
 			
 
-				Read_Setting(Application.StartupPath + "send.DLL");
+				Read_Setting(Path.Combine(Application.StartupPath, "send.DLL"));
 
 
 			   switch (Connection_info.operation_selector)

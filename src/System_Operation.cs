@@ -81,16 +81,14 @@ namespace samane_send2
 
         /// <summary>
         /// Returns null for blank text or for the word "null" in any letter case. Any other input
-        /// comes back lowercased, not as given. t must not be null; database cells arrive as their
-        /// ToString() text.
+        /// comes back as given. t must not be null; database cells arrive as their ToString() text.
         /// </summary>
         public static string ISNULLthennull(string t)
         {
             string ret = null;
             int length = (t.ToString()).Trim().Length;
-            t = t.ToLower();
 
-            if (t.Equals("null") == false && length > 0)
+            if (t.ToLower().Equals("null") == false && length > 0)
                 ret = t;
 
             return ret;
@@ -136,7 +134,7 @@ namespace samane_send2
             TokenModel attribute1 = null;
             try
             {
-                TaxApiService.Instance.Init(Connection_info.StationID, new Pkcs8SignatoryConfig(System.Windows.Forms.Application.StartupPath + "key.DLL", null), new NormalProperties(ClientType.StandAlone, ""), "https://tp.tax.gov.ir/req/api/", null, null);
+                TaxApiService.Instance.Init(Connection_info.StationID, new Pkcs8SignatoryConfig(Path.Combine(System.Windows.Forms.Application.StartupPath, "key.DLL"), null), new NormalProperties(ClientType.StandAlone, ""), Connection_info.Api_url, null, null);
                 TaxApiService.Instance.TaxApis.GetServerInformation();
                 attribute1 = TaxApiService.Instance.TaxApis.RequestToken();
             }
@@ -177,7 +175,7 @@ namespace samane_send2
         {
 
             DataTable dt;
-            DB_Operation.Read_Sendinfo(out dt, read_ID_list(System.Windows.Forms.Application.StartupPath + "ID.DLL"), olgo);
+            DB_Operation.Read_Sendinfo(out dt, read_ID_list(Path.Combine(System.Windows.Forms.Application.StartupPath, "ID.DLL")), olgo);
 
             int tbl_factor_info_ID = 0, factorID = 0;
 
@@ -273,9 +271,9 @@ namespace samane_send2
 
                        // The accepted-invoice count lives under the current user's key
                        // Key_1+StationID, in a value named after the station. Every SUCCESS result
-                       // read here adds one.
+                       // read here adds one to the stored value.
                        RegistryKey count = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Connection_info.Key_1 + Connection_info.StationID);
-                        Connection_info.counter++;
+                        Connection_info.counter = Convert.ToInt32(count.GetValue(Connection_info.StationID, 0)) + 1;
                         count.SetValue(Connection_info.StationID, Connection_info.counter);
                         count.Close();
 
@@ -302,9 +300,8 @@ namespace samane_send2
                         }
                     }
 
-                    // Cuts the message from the first "warning" onward. The test is > 0, so a
-                    // message that starts with "warning" is stored whole.
-                    if (value_1.IndexOf("warning") > 0)
+                    // Cuts the message from the first "warning" onward.
+                    if (value_1.IndexOf("warning") >= 0)
                     {
                         value_1 = value_1.Remove(value_1.IndexOf("warning"));
 
@@ -325,7 +322,7 @@ namespace samane_send2
         /// </summary>
         private static long get_indatim(string Factor_DATE, int selector)
         {
-            string[] str_Factor_DATE = Factor_DATE.Split("/");
+            string[] str_Factor_DATE = Factor_DATE.Split('/');
 
             DateTime dt = new DateTime(Convert.ToInt32(str_Factor_DATE[0]), Convert.ToInt32(str_Factor_DATE[1]), Convert.ToInt32(str_Factor_DATE[2]), (new PersianCalendar()));
 
@@ -360,7 +357,7 @@ namespace samane_send2
         private static void GetT_taxID(int factorID, string Factor_DATE, out long Seial_number, out string TaxID, out int refreceID, int olgo, long indatim)
         {
             Seial_number = 0;
-            string[] str_Factor_DATE = Factor_DATE.Split("/");
+            string[] str_Factor_DATE = Factor_DATE.Split('/');
 
             DateTime dt = new DateTime(Convert.ToInt32(str_Factor_DATE[0]), Convert.ToInt32(str_Factor_DATE[1]), Convert.ToInt32(str_Factor_DATE[2]), (new PersianCalendar()));
 
@@ -389,7 +386,7 @@ namespace samane_send2
             {
                 return;
             }
-            string id_list = read_ID_list(System.Windows.Forms.Application.StartupPath + "ID.DLL");
+            string id_list = read_ID_list(Path.Combine(System.Windows.Forms.Application.StartupPath, "ID.DLL"));
 
             // استخراج اطلاعات هدر و بدنه فاکتورهای موردنظر
 
@@ -400,7 +397,6 @@ namespace samane_send2
             {
                 try
                 {
-                    // Only indatim is placed in the header, for both Indatim and Indati2m.
                     long indati2m = get_indatim(header_row["tarikh"].ToString(), 2);
                     long indatim = get_indatim(header_row["tarikh"].ToString(), 1);
 
@@ -456,7 +452,7 @@ namespace samane_send2
                     {
                         Inty = Convert.ToInt32(ISNULLthenZiro(header_row["Inty"].ToString())),
                         Indatim = indatim,
-                        Indati2m = indatim,
+                        Indati2m = indati2m,
                         Inno = serial_factor.ToString("X").PadLeft(10, '0'),
                         Taxid = tax_id,
                         Irtaxid = Irtaxid,

@@ -17,8 +17,8 @@ namespace samane_send2
 
 		public string HashPasword(string password)
 		{
-			var pbkdf2 = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, iterations, hashAlgorithm, 72);
-			return Convert.ToHexString(pbkdf2);
+			var pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, iterations, hashAlgorithm).GetBytes(72);
+			return BitConverter.ToString(pbkdf2).Replace("-", "");
 		}
 
 
@@ -28,7 +28,7 @@ namespace samane_send2
 		public string ComputeSHA256(string s)
 		{
 			using var sha = SHA256.Create();
-			return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(s)));
+			return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "");
 		}
 
 
