@@ -490,9 +490,10 @@ namespace samane_send2
                                      Convert.ToInt32(Convert.ToInt32(ISNULLthenZiro(header_row["factorID"].ToString())))
                                  select myRow;
 
-                    var dd = result.AsDataView().ToTable().Rows.Count;
+                    // AsDataView throws PlatformNotSupportedException under Mono: the rows are read from result itself.
+                    var dd = result.Count();
                     List<InvoiceBodyDto> inv_body = new List<InvoiceBodyDto>();
-                    foreach (DataRow row in result.AsDataView().ToTable().Rows)
+                    foreach (DataRow row in result)
                     {
                         InvoiceBodyDto addrow = new InvoiceBodyDto
                         {
