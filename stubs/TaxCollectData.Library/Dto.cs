@@ -27,10 +27,7 @@ namespace TaxCollectData.Library.Dto.Properties
     {
         public NormalProperties(ClientType clientType, string password)
         {
-            ClientType = clientType;
         }
-
-        public ClientType ClientType { get; }
     }
 }
 
@@ -137,7 +134,6 @@ namespace TaxCollectData.Library.Dto.Transfer
 
     public class InquiryResultModel
     {
-        public string ReferenceNumber { get; set; }
         public string Status { get; set; }
         public object Data { get; set; }
     }
