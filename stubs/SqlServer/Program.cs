@@ -78,14 +78,15 @@ void Serve(TcpClient client)
 void Send(Stream stream, byte[] data)
 {
     byte id = 1;
-    for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+    int offset = 0;
+    do
     {
         int length = Math.Min(4088, data.Length - offset);
         bool last = offset + length >= data.Length;
         stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, id++, 0 });
         stream.Write(data, offset, length);
-        if (last) break;
-    }
+        offset += length;
+    } while (offset < data.Length);
 }
 
 SqliteConnection Login(BinaryWriter w, byte[] data)
@@ -97,12 +98,13 @@ SqliteConnection Login(BinaryWriter w, byte[] data)
     {
         bool isNew = !File.Exists(path);
         db.Open();
-        foreach (string table in isNew ? tables : new List<string>())
-        {
-            using var command = db.CreateCommand();
-            command.CommandText = Translate(table);
-            command.ExecuteNonQuery();
-        }
+        if (isNew)
+            foreach (string table in tables)
+            {
+                using var command = db.CreateCommand();
+                command.CommandText = Translate(table);
+                command.ExecuteNonQuery();
+            }
     }
     byte[] name = BVarChar("SqlServer");
     w.Write((byte)0xAD); w.Write((ushort)(10 + name.Length)); w.Write((byte)1); w.Write(new byte[] { 0x74, 0, 0, 4 }); w.Write(name); w.Write(new byte[] { 16, 0, 0, 0 });
