@@ -60,16 +60,17 @@ RETURNS TABLE AS RETURN
 (SELECT CAST([value] AS INT) AS [item] FROM OPENJSON(CONCAT('[', @List, ']')))
 GO
 
--- The listed invoices, each with the tax ID of its newest unaccepted send of kind @Selector ('0' when there is
--- none) and that send's row, and the tax ID of its newest accepted send (for corrections, cancellations, returns).
+-- The listed invoices, each with the tax ID of its newest unaccepted send of kind @Selector on the invoice's
+-- date ('0' when there is none, so a changed date gets a new tax ID) and that send's row, and the tax ID of its
+-- newest accepted send (for corrections, cancellations, returns).
 CREATE PROCEDURE [dbo].[Select_factor_Data_header] @factorID NVARCHAR(MAX), @Selector INT
 AS
 SELECT h.*,
     ISNULL((SELECT i.[send_taxID] FROM [dbo].[tbl_factor_info] i WHERE i.[ID] =
         (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
-            AND j.[factor_type] = @Selector AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS')), '0') AS [TAXID],
+            AND j.[factor_type] = @Selector AND j.[tarikh] = h.[tarikh] AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS')), '0') AS [TAXID],
     (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
-        AND j.[factor_type] = @Selector AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS') AS [tbl_factor_info_ID],
+        AND j.[factor_type] = @Selector AND j.[tarikh] = h.[tarikh] AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS') AS [tbl_factor_info_ID],
     (SELECT i.[send_taxID] FROM [dbo].[tbl_factor_info] i WHERE i.[ID] =
         (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
             AND j.[Ask_Status] = 'SUCCESS')) AS [Irtaxid]

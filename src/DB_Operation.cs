@@ -89,8 +89,8 @@ namespace samane_send2
 
 
 
-            SqlConnection Trans_Conn = Connection_str();
-            SqlCommand cmd = new("Select_factor_Data_header", Trans_Conn)
+            using SqlConnection Trans_Conn = Connection_str();
+            using SqlCommand cmd = new("Select_factor_Data_header", Trans_Conn)
             {
                 CommandType = CommandType.StoredProcedure
             };
@@ -102,20 +102,20 @@ namespace samane_send2
 
             Trans_Conn.Open();
             cmd.ExecuteNonQuery();
-            SqlDataReader reader = cmd.ExecuteReader();
+            using SqlDataReader reader = cmd.ExecuteReader();
 
             INFO_LIST_header.Load(reader);
 
             System_Operation.releaseObject(cmd);
 
 
-            SqlCommand cmd2 = new("Select_factor_Data_details", Trans_Conn)
+            using SqlCommand cmd2 = new("Select_factor_Data_details", Trans_Conn)
             {
                 CommandType = CommandType.StoredProcedure
             };
             cmd2.Parameters.Add("@factorID", SqlDbType.NVarChar).Value = factorID;
             cmd2.ExecuteNonQuery();
-            SqlDataReader reader2 = cmd2.ExecuteReader();
+            using SqlDataReader reader2 = cmd2.ExecuteReader();
             INFO_LIST_details = new (); INFO_LIST_details.Load(reader2);
 
             Trans_Conn.Close();
@@ -146,8 +146,8 @@ namespace samane_send2
         public static void Set_ask_result(string Ask_Status, string AskResult, string send_refID, int new_status, int factorID, int factor_info_id)
         {
 
-            SqlConnection Trans_Conn = Connection_str();
-            SqlCommand cmd = new("update  dbo.tbl_factor_info  Set  Send_type = @Send_type ,dbo.tbl_factor_info.Ask_Status  = @AskStatus, dbo.tbl_factor_info.Ask_Result  = @AskResult where send_refID = @send_refID ", Trans_Conn);
+            using SqlConnection Trans_Conn = Connection_str();
+            using SqlCommand cmd = new("update  dbo.tbl_factor_info  Set  Send_type = @Send_type ,dbo.tbl_factor_info.Ask_Status  = @AskStatus, dbo.tbl_factor_info.Ask_Result  = @AskResult where send_refID = @send_refID ", Trans_Conn);
 
             cmd.Parameters.AddWithValue("@Send_type", new_status);
             cmd.Parameters.AddWithValue("@AskStatus", Ask_Status);
@@ -176,10 +176,10 @@ namespace samane_send2
         {
 
 
-            SqlConnection Trans_Conn = Connection_str();
+            using SqlConnection Trans_Conn = Connection_str();
             if (info_ID > 0)
             {
-                SqlCommand cmd = new("UPDATE [dbo].[tbl_factor_info]  SET Send_type = @Send_type,  send_taxID  = @taxid ,send_refID  = @RefID,Send_Status  = @SendStatus ,Send_Result  = @send , Ask_Status = NULL , Ask_Result = NULL   where  ISNULL( ask_status,'0') <>'SUCCESS' AND  factor_type = " + Connection_info.operation_selector + " and factor_header = " + Hdr_info_ID, Trans_Conn);
+                using SqlCommand cmd = new("UPDATE [dbo].[tbl_factor_info]  SET Send_type = @Send_type,  send_taxID  = @taxid ,send_refID  = @RefID,Send_Status  = @SendStatus ,Send_Result  = @send , Ask_Status = NULL , Ask_Result = NULL   where  ISNULL( ask_status,'0') <>'SUCCESS' AND  factor_type = " + Connection_info.operation_selector + " and factor_header = " + Hdr_info_ID, Trans_Conn);
 
                 switch (Connection_info.operation_selector)
                 {
@@ -217,7 +217,7 @@ namespace samane_send2
             {
 
 
-                SqlCommand Insertcmd = new("insert INTO [dbo].[tbl_factor_info] (Send_type,send_taxID,send_refID,Send_Status,Send_Result) values ( @Send_type,@taxid,@RefID,@SendStatus,@send) ", Trans_Conn);
+                using SqlCommand Insertcmd = new("insert INTO [dbo].[tbl_factor_info] (Send_type,send_taxID,send_refID,Send_Status,Send_Result) values ( @Send_type,@taxid,@RefID,@SendStatus,@send) ", Trans_Conn);
 
 
 
@@ -297,7 +297,7 @@ namespace samane_send2
 
             SqlConnection Trans_Conn = Connection_str();
 
-            SqlDataAdapter da = new SqlDataAdapter("DELETE FROM [dbo].[tbl_factor_info] Where factor_header = @factor_header AND   factor_type = @factor_type AND tarikh <> @tarikh AND (([ask_status] <>'SUCCESS') AND ([ask_status] <> 'IN_PROGRESS') ) ;  " +
+            SqlDataAdapter da = new SqlDataAdapter("DELETE FROM [dbo].[tbl_factor_info] Where factor_header = @factor_header AND   factor_type = @factor_type AND tarikh <> @tarikh AND ((ISNULL([ask_status],'0') <>'SUCCESS') AND (ISNULL([ask_status],'0') <> 'IN_PROGRESS') ) ;  " +
                 " INSERT INTO [dbo].[tbl_factor_info] ([send_taxID],[factor_type],[factor_header],[tarikh],[olgo],[serial_number],[indatim],[Send_type]) VALUES  (@send_taxID,@factor_type,@factor_header,@tarikh,@olgo,@serial_number,@indatim ,@Send_type)  " +
                 "select @@IDENTITY as refrenceID", Connection_str());
             da.SelectCommand.Parameters.AddWithValue("@send_taxID",TaxID);

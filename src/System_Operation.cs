@@ -179,7 +179,10 @@ namespace samane_send2
 
             int tbl_factor_info_ID = 0, factorID = 0;
 
-            GetToken();
+            if (GetToken() == null)
+            {
+                return;
+            }
             string refrenceID = "";
             foreach (DataRow row in dt.Rows)
             {
@@ -414,8 +417,8 @@ namespace samane_send2
                     }
 
 
-                    // A TAXID of "0" marks a header with no tax ID yet. In both branches a fresh
-                    // serial is drawn, so every send gets a new Inno.
+                    // A TAXID of "0" marks a header with no tax ID yet: a fresh serial is drawn for
+                    // it. A stored tax ID keeps the serial it carries (hex digits 12 to 21) as Inno.
                     if ((tax_id.Equals("0")))
                     {
                         // The olgo argument here carries the row's Inp value, not
@@ -424,7 +427,7 @@ namespace samane_send2
                     }
                     else
                     {
-                        serial_factor = DB_Operation.serail_generator();
+                        serial_factor = Convert.ToInt64(tax_id.Substring(11, 10), 16);
                         refrence_ID = Convert.ToInt32(header_row["tbl_factor_info_ID"].ToString());
                     }
                     

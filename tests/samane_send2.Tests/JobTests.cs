@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -8,10 +9,12 @@ namespace samane_send2.Tests
     // Each job through the built program, against the two stand-ins.
     public class JobTests : IClassFixture<Servers>
     {
+        private readonly Servers servers;
         private readonly Station station;
 
         public JobTests(Servers servers)
         {
+            this.servers = servers;
             station = new Station(servers);
         }
 
@@ -57,6 +60,16 @@ namespace samane_send2.Tests
         }
 
         [Fact]
+        public void Status_stops_after_its_message_when_the_tax_system_refuses_the_token()
+        {
+            station.Query("INSERT INTO tbl_factor_info (factor_header, factor_type, send_refID) VALUES (1, 1, @p0)", Guid.NewGuid().ToString());
+            File.Delete(Path.Combine(servers.Data, "keys", station.MemoryId + ".pub"));
+
+            // One message tells of the refused token; no inquiry follows to fail with a second one.
+            station.RunAnsweringOneBox("11", 1);
+        }
+
+        [Fact]
         public void Correction_of_an_accepted_original_refers_to_it_and_is_accepted()
         {
             station.AddInvoice(1, 1000, 600, 400);
@@ -89,6 +102,22 @@ namespace samane_send2.Tests
             Assert.Equal(failed["send_taxID"], resent["send_taxID"]);
             Assert.NotEqual(failed["send_refID"], resent["send_refID"]);
             Assert.Equal("SUCCESS", resent["Ask_Status"]);
+        }
+
+        [Fact]
+        public void Invoice_sent_again_after_its_date_is_mended_keeps_only_the_new_send()
+        {
+            station.AddInvoice(1, 1000, 600, 400);
+            station.Run("1", 1);
+            DataRow first = station.Sent(1, 1);
+
+            // Its status not yet asked, the invoice gets a new date: a new tax ID replaces the first send's row.
+            station.Query("UPDATE tbl_factor_header SET tarikh = '1405/09/21' WHERE factorID = 1");
+            station.Run("1", 1);
+
+            DataRow resent = station.Sent(1, 1);
+            Assert.Equal("1405/09/21", resent["tarikh"]);
+            Assert.NotEqual(first["send_taxID"], resent["send_taxID"]);
         }
     }
 }

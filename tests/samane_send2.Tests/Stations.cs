@@ -94,10 +94,25 @@ namespace samane_send2.Tests
                 Query("INSERT INTO tbl_factor_details (factor_no, Sstid, Sstt, Am, Fee, Cut, Tsstam) VALUES (@p0, @p1, @p2, 1, @p3, @p4, @p3)", factorID, "2710000138624", "Steel Pipe", amount, "IRR");
         }
 
-        public void Run(string argument, params int[] invoices)
+        public void Run(string argument, params int[] invoices) => Wait(Start(argument, invoices), argument);
+
+        // Answers the program's first message box with Enter, as the user does (xdotool); then the program must end.
+        public void RunAnsweringOneBox(string argument, params int[] invoices)
+        {
+            var process = Start(argument, invoices);
+            Shell("timeout", "30 xdotool search --sync --onlyvisible --name ^OK$");
+            Shell("xdotool", "key Return");
+            Wait(process, argument);
+        }
+
+        private Process Start(string argument, int[] invoices)
         {
             File.WriteAllLines(Path.Combine(folder, "ID.DLL"), invoices.Select(id => id.ToString()));
-            var process = Process.Start(new ProcessStartInfo("mono", $"\"{folder}/samane_send2.exe\" {argument}") { UseShellExecute = false });
+            return Process.Start(new ProcessStartInfo("mono", $"\"{folder}/samane_send2.exe\" {argument}") { UseShellExecute = false });
+        }
+
+        private static void Wait(Process process, string argument)
+        {
             if (!process.WaitForExit(60000))
             {
                 process.Kill();
