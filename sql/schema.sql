@@ -65,16 +65,14 @@ GO
 -- newest accepted send (for corrections, cancellations, returns).
 CREATE PROCEDURE [dbo].[Select_factor_Data_header] @factorID NVARCHAR(MAX), @Selector INT
 AS
-SELECT h.*,
-    ISNULL((SELECT i.[send_taxID] FROM [dbo].[tbl_factor_info] i WHERE i.[ID] =
-        (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
-            AND j.[factor_type] = @Selector AND j.[tarikh] = h.[tarikh] AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS')), '0') AS [TAXID],
-    (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
-        AND j.[factor_type] = @Selector AND j.[tarikh] = h.[tarikh] AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS') AS [tbl_factor_info_ID],
+SELECT h.*, ISNULL(u.[send_taxID], '0') AS [TAXID], u.[ID] AS [tbl_factor_info_ID],
     (SELECT i.[send_taxID] FROM [dbo].[tbl_factor_info] i WHERE i.[ID] =
         (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
             AND j.[Ask_Status] = 'SUCCESS')) AS [Irtaxid]
 FROM [dbo].[tbl_factor_header] h
+LEFT JOIN [dbo].[tbl_factor_info] u ON u.[ID] =
+    (SELECT MAX(j.[ID]) FROM [dbo].[tbl_factor_info] j WHERE j.[factor_header] = h.[factorID]
+        AND j.[factor_type] = @Selector AND j.[tarikh] = h.[tarikh] AND ISNULL(j.[Ask_Status], '') <> 'SUCCESS')
 WHERE h.[factorID] IN (SELECT [item] FROM [dbo].[fnStringList2Table](@factorID))
 GO
 
