@@ -19,7 +19,7 @@ internal class Connection_info
 
 
 
-	public static string Key_1 { get; set; } = @"SOFTWARE\";
+	public static string Registry_path { get; set; } = @"SOFTWARE\";
 	public static int counter { get; set; } = -1;
 
 

@@ -10,14 +10,14 @@ namespace samane_send2
     {
        
 
-        public static SqlConnection Connection_str( )
+        public static SqlConnection New_connection( )
         {
             return new (@"Data Source = " + Connection_info.Servername + "; TrustServerCertificate=True; Persist Security Info = True; " + "Initial Catalog = " + Connection_info.Dbname + "; " + "User ID = " + Connection_info.Username.Trim() + "; " + "Password = " + Connection_info.Password.Trim() + @";");
         }
 
         public static void read_key()
         {
-            SqlDataAdapter da = new("SELECT  [shenase_maliyat] FROM [dbo].[config] ", Connection_str());
+            SqlDataAdapter da = new("SELECT  [shenase_maliyat] FROM [dbo].[config] ", New_connection());
 
             DataTable Dt1 = new ();
 
@@ -32,23 +32,23 @@ namespace samane_send2
         }
 
 
-        public static void conter_pluss()
+        public static void counter_plus()
 
         {
 
 
 
-            RegistryKey rk_read = Registry.CurrentUser.OpenSubKey(Connection_info.Key_1 + Connection_info.StationID);
+            RegistryKey rk_read = Registry.CurrentUser.OpenSubKey(Connection_info.Registry_path + Connection_info.StationID);
             if (rk_read != null)
 
             {
 
                 int tedad = Convert.ToInt32(rk_read.GetValue(Connection_info.StationID));
                 tedad++;
-                RegistryKey rk_srite = Registry.CurrentUser.CreateSubKey(Connection_info.Key_1 + Connection_info.StationID);
-                rk_srite.SetValue(Connection_info.StationID, tedad);
+                RegistryKey rk_write = Registry.CurrentUser.CreateSubKey(Connection_info.Registry_path + Connection_info.StationID);
+                rk_write.SetValue(Connection_info.StationID, tedad);
                 rk_read.Close();
-                rk_srite.Close();
+                rk_write.Close();
             }
 
 
@@ -89,7 +89,7 @@ namespace samane_send2
 
 
 
-            using SqlConnection Trans_Conn = Connection_str();
+            using SqlConnection Trans_Conn = New_connection();
             using SqlCommand cmd = new("Select_factor_Data_header", Trans_Conn)
             {
                 CommandType = CommandType.StoredProcedure
@@ -130,9 +130,9 @@ namespace samane_send2
         {
 
 
-            SqlConnection Trans_Conn = Connection_str();
+            SqlConnection Trans_Conn = New_connection();
 
-            SqlDataAdapter da = new("SELECT * FROM [dbo].[tbl_factor_info] WHERE ( ( [factor_type] = " + olgo.ToString() + " ) AND    ([factor_header] IN (select * from [dbo].[fnStringList2Table] (@factorID)))) order by [ID] desc  ", Connection_str());
+            SqlDataAdapter da = new("SELECT * FROM [dbo].[tbl_factor_info] WHERE ( ( [factor_type] = " + olgo.ToString() + " ) AND    ([factor_header] IN (select * from [dbo].[fnStringList2Table] (@factorID)))) order by [ID] desc  ", New_connection());
             da.SelectCommand.Parameters.AddWithValue("@factorID", factorID ?? string.Empty);
 
             INFO_LIST = new();
@@ -146,7 +146,7 @@ namespace samane_send2
         public static void Set_ask_result(string Ask_Status, string AskResult, string send_refID, int new_status, int factorID, int factor_info_id)
         {
 
-            using SqlConnection Trans_Conn = Connection_str();
+            using SqlConnection Trans_Conn = New_connection();
             using SqlCommand cmd = new("update  dbo.tbl_factor_info  Set  Send_type = @Send_type ,dbo.tbl_factor_info.Ask_Status  = @AskStatus, dbo.tbl_factor_info.Ask_Result  = @AskResult where send_refID = @send_refID ", Trans_Conn);
 
             cmd.Parameters.AddWithValue("@Send_type", new_status);
@@ -165,7 +165,7 @@ namespace samane_send2
             if (AskResult.Equals("SUCCESS"))
             {
 
-                conter_pluss();
+                counter_plus();
 
             }
 
@@ -176,7 +176,7 @@ namespace samane_send2
         {
 
 
-            using SqlConnection Trans_Conn = Connection_str();
+            using SqlConnection Trans_Conn = New_connection();
             if (info_ID > 0)
             {
                 using SqlCommand cmd = new("UPDATE [dbo].[tbl_factor_info]  SET Send_type = @Send_type,  send_taxID  = @taxid ,send_refID  = @RefID,Send_Status  = @SendStatus ,Send_Result  = @send , Ask_Status = NULL , Ask_Result = NULL   where  ISNULL( ask_status,'0') <>'SUCCESS' AND  factor_type = " + Connection_info.operation_selector + " and factor_header = " + Hdr_info_ID, Trans_Conn);
@@ -261,14 +261,14 @@ namespace samane_send2
         }
 
 
-        public static long serail_generator()
+        public static long serial_generator()
         {
-            SqlConnection Trans_Conn = Connection_str();
+            SqlConnection Trans_Conn = New_connection();
 
 
             SqlDataAdapter da = new("Delete From [dbo].[factor_serial] ;  " +
                 " INSERT INTO [dbo].[factor_serial] ([rr]) VALUES  (null)  " +
-                "select @@IDENTITY as serial", Connection_str());
+                "select @@IDENTITY as serial", New_connection());
 
 
 
@@ -279,27 +279,27 @@ namespace samane_send2
             System_Operation.releaseObject(da);
 
 
-            long p1 = Convert.ToInt64(Dt1.Rows[0]["serial"].ToString());
+            long serial = Convert.ToInt64(Dt1.Rows[0]["serial"].ToString());
 
 
             System_Operation.releaseObject(da);
             System_Operation.releaseObject(Dt1);
             System_Operation.releaseObject(Trans_Conn);
 
-            return p1;
+            return serial;
         }
 
 
 
-        public static void insert_TAXID(int factorID, string TaxID, out int refrenceID, string tarikh, int  olgo,int serial_number,long indatim)
+        public static void insert_TAXID(int factorID, string TaxID, out int factor_info_ID, string tarikh, int  olgo,int serial_number,long indatim)
         {
 
 
-            SqlConnection Trans_Conn = Connection_str();
+            SqlConnection Trans_Conn = New_connection();
 
             SqlDataAdapter da = new SqlDataAdapter("DELETE FROM [dbo].[tbl_factor_info] Where factor_header = @factor_header AND   factor_type = @factor_type AND tarikh <> @tarikh AND ((ISNULL([ask_status],'0') <>'SUCCESS') AND (ISNULL([ask_status],'0') <> 'IN_PROGRESS') ) ;  " +
                 " INSERT INTO [dbo].[tbl_factor_info] ([send_taxID],[factor_type],[factor_header],[tarikh],[olgo],[serial_number],[indatim],[Send_type]) VALUES  (@send_taxID,@factor_type,@factor_header,@tarikh,@olgo,@serial_number,@indatim ,@Send_type)  " +
-                "select @@IDENTITY as refrenceID", Connection_str());
+                "select @@IDENTITY as refrenceID", New_connection());
             da.SelectCommand.Parameters.AddWithValue("@send_taxID",TaxID);
 
             da.SelectCommand.Parameters.AddWithValue("@factor_header", factorID);
@@ -333,7 +333,7 @@ namespace samane_send2
             da.Fill(Dt1);
             System_Operation.releaseObject(da);
 
-            refrenceID = Convert.ToInt32(Dt1.Rows[0]["refrenceID"].ToString());
+            factor_info_ID = Convert.ToInt32(Dt1.Rows[0]["refrenceID"].ToString());
 
 
             System_Operation.releaseObject(da);

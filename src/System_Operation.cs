@@ -98,7 +98,7 @@ namespace samane_send2
         /// Returns "0" for blank text or for "null", so Convert.ToDecimal and Convert.ToInt32 on
         /// the result never see an empty string.
         /// </summary>
-        public static string ISNULLthenZiro(string t = "")
+        public static string ISNULLthenZero(string t = "")
         {
             string ret = "0";
             int length = (t.ToString()).Trim().Length;
@@ -131,12 +131,12 @@ namespace samane_send2
         /// </summary>
         private static TokenModel GetToken()
         {
-            TokenModel attribute1 = null;
+            TokenModel token = null;
             try
             {
                 TaxApiService.Instance.Init(Connection_info.StationID, new Pkcs8SignatoryConfig(Path.Combine(System.Windows.Forms.Application.StartupPath, "key.DLL"), null), new NormalProperties(ClientType.StandAlone, ""), Connection_info.Api_url, null, null);
                 TaxApiService.Instance.TaxApis.GetServerInformation();
-                attribute1 = TaxApiService.Instance.TaxApis.RequestToken();
+                token = TaxApiService.Instance.TaxApis.RequestToken();
             }
             catch (Exception ex)
             {
@@ -144,7 +144,7 @@ namespace samane_send2
 
 
             }
-            return attribute1;
+            return token;
         }
 
         /// <summary>
@@ -183,13 +183,13 @@ namespace samane_send2
             {
                 return;
             }
-            string refrenceID = "";
+            string send_refID = "";
             foreach (DataRow row in dt.Rows)
             {
-                refrenceID = row["send_refID"].ToString().Trim();
+                send_refID = row["send_refID"].ToString().Trim();
                 factorID = System.Convert.ToInt32(row["factor_header"].ToString());
                 tbl_factor_info_ID = System.Convert.ToInt32(row["ID"].ToString());
-                var result = TaxApiService.Instance.TaxApis.InquiryByReferenceId(new List<string> { refrenceID });
+                var result = TaxApiService.Instance.TaxApis.InquiryByReferenceId(new List<string> { send_refID });
 
 
                 foreach (var item in result)
@@ -212,16 +212,16 @@ namespace samane_send2
                     {
                         Sended_status = 22;
                     }
-                    var value_1 = "درانتظار پردازش";
+                    var ask_result = "درانتظار پردازش";
                     if (item.Status == "NOT_FOUND")
                     {
-                        value_1 = "یافت نشد";
+                        ask_result = "یافت نشد";
 
                         Sended_status = 36;
                     }
                     else if (item.Status == "FAILED")
                     {
-                        value_1 = item.Data.ToString();
+                        ask_result = item.Data.ToString();
                         Sended_status = 20;
 
                         if (olgo == 2)
@@ -255,7 +255,7 @@ namespace samane_send2
                     }
                     else if (item.Status == "SUCCESS")
                     {
-                        value_1 = item.Data.ToString();
+                        ask_result = item.Data.ToString();
                         Sended_status = 28;
 
                         if (olgo == 2)
@@ -273,9 +273,9 @@ namespace samane_send2
                         }
 
                        // The accepted-invoice count lives under the current user's key
-                       // Key_1+StationID, in a value named after the station. Every SUCCESS result
+                       // Registry_path+StationID, in a value named after the station. Every SUCCESS result
                        // read here adds one to the stored value.
-                       RegistryKey count = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Connection_info.Key_1 + Connection_info.StationID);
+                       RegistryKey count = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Connection_info.Registry_path + Connection_info.StationID);
                         Connection_info.counter = Convert.ToInt32(count.GetValue(Connection_info.StationID, 0)) + 1;
                         count.SetValue(Connection_info.StationID, Connection_info.counter);
                         count.Close();
@@ -287,7 +287,7 @@ namespace samane_send2
                     }
                     else
                     {
-                        value_1 = item.Data.ToString();
+                        ask_result = item.Data.ToString();
                         Sended_status = 32;
                         if (olgo == 2)
                         {
@@ -304,13 +304,13 @@ namespace samane_send2
                     }
 
                     // Cuts the message from the first "warning" onward.
-                    if (value_1.IndexOf("warning") >= 0)
+                    if (ask_result.IndexOf("warning") >= 0)
                     {
-                        value_1 = value_1.Remove(value_1.IndexOf("warning"));
+                        ask_result = ask_result.Remove(ask_result.IndexOf("warning"));
 
                     }
                     // Commas in the message are stored as underscores.
-                    DB_Operation.Set_ask_result(item.Status, value_1.Replace(',', '_'), refrenceID, Sended_status, factorID, tbl_factor_info_ID) ;
+                    DB_Operation.Set_ask_result(item.Status, ask_result.Replace(',', '_'), send_refID, Sended_status, factorID, tbl_factor_info_ID) ;
 
                 }
             }
@@ -355,23 +355,23 @@ namespace samane_send2
 
         /// <summary>
         /// Draws a new serial, builds the tax ID from the station ID, that serial and the invoice
-        /// date, and stores it through insert_TAXID, which returns refreceID.
+        /// date, and stores it through insert_TAXID, which returns factor_info_ID.
         /// </summary>
-        private static void GetT_taxID(int factorID, string Factor_DATE, out long Seial_number, out string TaxID, out int refreceID, int olgo, long indatim)
+        private static void Get_taxID(int factorID, string Factor_DATE, out long Serial_number, out string TaxID, out int factor_info_ID, int olgo, long indatim)
         {
-            Seial_number = 0;
+            Serial_number = 0;
             string[] str_Factor_DATE = Factor_DATE.Split('/');
 
             DateTime dt = new DateTime(Convert.ToInt32(str_Factor_DATE[0]), Convert.ToInt32(str_Factor_DATE[1]), Convert.ToInt32(str_Factor_DATE[2]), (new PersianCalendar()));
 
 
-            Seial_number = DB_Operation.serail_generator();
+            Serial_number = DB_Operation.serial_generator();
             string taxID_Base;
-            taxID_Base = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(Connection_info.StationID, Convert.ToInt64(Seial_number), dt);
+            taxID_Base = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(Connection_info.StationID, Convert.ToInt64(Serial_number), dt);
             TaxID = taxID_Base;
 
             // Convert.ToInt32 throws OverflowException for serials above int.MaxValue.
-            DB_Operation.insert_TAXID(factorID, TaxID, out refreceID, Factor_DATE, olgo, Convert.ToInt32(Seial_number), indatim);
+            DB_Operation.insert_TAXID(factorID, TaxID, out factor_info_ID, Factor_DATE, olgo, Convert.ToInt32(Serial_number), indatim);
         }
 
 
@@ -404,7 +404,7 @@ namespace samane_send2
                     long indatim = get_indatim(header_row["tarikh"].ToString(), 1);
 
 
-                    int refrence_ID = 0;
+                    int factor_info_ID = 0;
                     int factor_ID = 0;
                     long serial_factor = 0;
                     string tax_id = header_row["TAXID"].ToString();
@@ -423,12 +423,12 @@ namespace samane_send2
                     {
                         // The olgo argument here carries the row's Inp value, not
                         // operation_selector.
-                        GetT_taxID(Convert.ToInt32(header_row["factorID"].ToString()), header_row["tarikh"].ToString(), out serial_factor, out tax_id, out refrence_ID, Convert.ToInt32(ISNULLthenZiro(header_row["Inp"].ToString())), indatim);
+                        Get_taxID(Convert.ToInt32(header_row["factorID"].ToString()), header_row["tarikh"].ToString(), out serial_factor, out tax_id, out factor_info_ID, Convert.ToInt32(ISNULLthenZero(header_row["Inp"].ToString())), indatim);
                     }
                     else
                     {
                         serial_factor = Convert.ToInt64(tax_id.Substring(11, 10), 16);
-                        refrence_ID = Convert.ToInt32(header_row["tbl_factor_info_ID"].ToString());
+                        factor_info_ID = Convert.ToInt32(header_row["tbl_factor_info_ID"].ToString());
                     }
                     
                     factor_ID = Convert.ToInt32(header_row["factorID"].ToString());
@@ -453,16 +453,16 @@ namespace samane_send2
 
                     InvoiceHeaderDto inv_header = new InvoiceHeaderDto
                     {
-                        Inty = Convert.ToInt32(ISNULLthenZiro(header_row["Inty"].ToString())),
+                        Inty = Convert.ToInt32(ISNULLthenZero(header_row["Inty"].ToString())),
                         Indatim = indatim,
                         Indati2m = indati2m,
                         Inno = serial_factor.ToString("X").PadLeft(10, '0'),
                         Taxid = tax_id,
                         Irtaxid = Irtaxid,
-                        Inp = Convert.ToInt32(ISNULLthenZiro(header_row["Inp"].ToString())),
+                        Inp = Convert.ToInt32(ISNULLthenZero(header_row["Inp"].ToString())),
                         Ins = olgo,
                         Tins = ISNULLthennull(header_row["tins_self"].ToString()),
-                        Tob = Convert.ToInt32(ISNULLthenZiro(header_row["Tob"].ToString())),
+                        Tob = Convert.ToInt32(ISNULLthenZero(header_row["Tob"].ToString())),
                         Bid = ISNULLthennull(header_row["Bid"].ToString()),
                         Tinb = ISNULLthennull(header_row["Tinb"].ToString()),
                         Sbc = ISNULLthennull(header_row["Sbc"].ToString()),
@@ -473,24 +473,24 @@ namespace samane_send2
                         Scc = ISNULLthennull(header_row["Scc"].ToString()),
                         Crn = ISNULLthennull(header_row["Crn"].ToString()),
                         Billid = ISNULLthennull(header_row["bilid"].ToString()),
-                        Tprdis = Convert.ToDecimal(ISNULLthenZiro(header_row["Tprdis"].ToString())),
-                        Tdis = Convert.ToDecimal(ISNULLthenZiro(header_row["Tdis"].ToString())),
-                        Tadis = Convert.ToDecimal(ISNULLthenZiro(header_row["Tadis"].ToString())),
-                        Tvam = Convert.ToDecimal(ISNULLthenZiro(header_row["Tvam"].ToString())),
-                        Todam = Convert.ToDecimal(ISNULLthenZiro(header_row["Todam"].ToString())),
-                        Tbill = Convert.ToDecimal(ISNULLthenZiro(header_row["Tbill"].ToString())),
-                        Setm = Convert.ToInt32(ISNULLthenZiro(header_row["Setm"].ToString())),
-                        Cap = Convert.ToDecimal(ISNULLthenZiro(header_row["Cap"].ToString())),
-                        Insp = Convert.ToDecimal(ISNULLthenZiro(header_row["Insp"].ToString())),
-                        Tvop = Convert.ToDecimal(ISNULLthenZiro(header_row["Tvop"].ToString())),
-                        Tax17 = Convert.ToDecimal(ISNULLthenZiro(header_row["Tax17"].ToString()))
+                        Tprdis = Convert.ToDecimal(ISNULLthenZero(header_row["Tprdis"].ToString())),
+                        Tdis = Convert.ToDecimal(ISNULLthenZero(header_row["Tdis"].ToString())),
+                        Tadis = Convert.ToDecimal(ISNULLthenZero(header_row["Tadis"].ToString())),
+                        Tvam = Convert.ToDecimal(ISNULLthenZero(header_row["Tvam"].ToString())),
+                        Todam = Convert.ToDecimal(ISNULLthenZero(header_row["Todam"].ToString())),
+                        Tbill = Convert.ToDecimal(ISNULLthenZero(header_row["Tbill"].ToString())),
+                        Setm = Convert.ToInt32(ISNULLthenZero(header_row["Setm"].ToString())),
+                        Cap = Convert.ToDecimal(ISNULLthenZero(header_row["Cap"].ToString())),
+                        Insp = Convert.ToDecimal(ISNULLthenZero(header_row["Insp"].ToString())),
+                        Tvop = Convert.ToDecimal(ISNULLthenZero(header_row["Tvop"].ToString())),
+                        Tax17 = Convert.ToDecimal(ISNULLthenZero(header_row["Tax17"].ToString()))
                     };
 
                     // Body lines belong to a header when factor_no equals its factorID. Field<int>
                     // throws if factor_no is DBNull or not an int column.
                     var result = from myRow in dt_body_proccess.AsEnumerable()
                                  where myRow.Field<int>("factor_no") ==
-                                     Convert.ToInt32(Convert.ToInt32(ISNULLthenZiro(header_row["factorID"].ToString())))
+                                     Convert.ToInt32(Convert.ToInt32(ISNULLthenZero(header_row["factorID"].ToString())))
                                  select myRow;
 
                     // AsDataView throws PlatformNotSupportedException under Mono: the rows are read from result itself.
@@ -502,29 +502,29 @@ namespace samane_send2
                         {
                             Sstid = ISNULLthennull(row["Sstid"].ToString()),
                             Sstt = ISNULLthennull(row["Sstt"].ToString()),
-                            Am = Convert.ToDecimal(ISNULLthenZiro(row["Am"].ToString())),
+                            Am = Convert.ToDecimal(ISNULLthenZero(row["Am"].ToString())),
                             Mu = ISNULLthennull(row["Mu"].ToString()),
-                            Fee = Convert.ToDecimal(ISNULLthenZiro(row["Fee"].ToString())),
+                            Fee = Convert.ToDecimal(ISNULLthenZero(row["Fee"].ToString())),
                             Cut = ISNULLthennull(row["Cut"].ToString()),
-                            Prdis = Convert.ToDecimal(ISNULLthenZiro(row["Prdis"].ToString())),
-                            Dis = Convert.ToDecimal(ISNULLthenZiro(row["Dis"].ToString())),
-                            Adis = Convert.ToDecimal(ISNULLthenZiro(row["Adis"].ToString())),
-                            Vra = Convert.ToDecimal(ISNULLthenZiro(row["Vra"].ToString())),
-                            Vam = Convert.ToDecimal(ISNULLthenZiro(row["Vam"].ToString())),
+                            Prdis = Convert.ToDecimal(ISNULLthenZero(row["Prdis"].ToString())),
+                            Dis = Convert.ToDecimal(ISNULLthenZero(row["Dis"].ToString())),
+                            Adis = Convert.ToDecimal(ISNULLthenZero(row["Adis"].ToString())),
+                            Vra = Convert.ToDecimal(ISNULLthenZero(row["Vra"].ToString())),
+                            Vam = Convert.ToDecimal(ISNULLthenZero(row["Vam"].ToString())),
                             Odt = ISNULLthennull(row["Odt"].ToString()),
-                            Odr = Convert.ToDecimal(ISNULLthenZiro(row["Odr"].ToString())),
-                            Odam = Convert.ToDecimal(ISNULLthenZiro(row["Odam"].ToString())),
+                            Odr = Convert.ToDecimal(ISNULLthenZero(row["Odr"].ToString())),
+                            Odam = Convert.ToDecimal(ISNULLthenZero(row["Odam"].ToString())),
                             Olt = ISNULLthennull(row["Olt"].ToString()),
-                            Olr = Convert.ToDecimal(ISNULLthenZiro(row["Olr"].ToString())),
-                            Olam = Convert.ToDecimal(ISNULLthenZiro(row["Olam"].ToString())),
-                            Consfee = Convert.ToDecimal(ISNULLthenZiro(row["Consfee"].ToString())),
-                            Spro = Convert.ToDecimal(ISNULLthenZiro(row["Spro"].ToString())),
-                            Bros = Convert.ToDecimal(ISNULLthenZiro(row["Bros"].ToString())),
-                            Tcpbs = Convert.ToDecimal(ISNULLthenZiro(row["Tcpbs"].ToString())),
-                            Cop = Convert.ToDecimal(ISNULLthenZiro(row["Cop"].ToString())),
-                            Vop = Convert.ToDecimal(ISNULLthenZiro(row["Vop"].ToString())),
+                            Olr = Convert.ToDecimal(ISNULLthenZero(row["Olr"].ToString())),
+                            Olam = Convert.ToDecimal(ISNULLthenZero(row["Olam"].ToString())),
+                            Consfee = Convert.ToDecimal(ISNULLthenZero(row["Consfee"].ToString())),
+                            Spro = Convert.ToDecimal(ISNULLthenZero(row["Spro"].ToString())),
+                            Bros = Convert.ToDecimal(ISNULLthenZero(row["Bros"].ToString())),
+                            Tcpbs = Convert.ToDecimal(ISNULLthenZero(row["Tcpbs"].ToString())),
+                            Cop = Convert.ToDecimal(ISNULLthenZero(row["Cop"].ToString())),
+                            Vop = Convert.ToDecimal(ISNULLthenZero(row["Vop"].ToString())),
                             Bsrn = ISNULLthennull(row["Bsrn"].ToString()),
-                            Tsstam = Convert.ToDecimal(ISNULLthenZiro(row["Tsstam"].ToString()))
+                            Tsstam = Convert.ToDecimal(ISNULLthenZero(row["Tsstam"].ToString()))
                         };
                         inv_body.Add(addrow);
                     }
@@ -537,20 +537,20 @@ namespace samane_send2
                         }
                     };
 
-                    var Json_Result = "Ref";
+                    var send_refID = "Ref";
 
-                    // GetT_taxID has already stored the tax ID before this call, so a send that
+                    // Get_taxID has already stored the tax ID before this call, so a send that
                     // throws leaves that stored row in place. First() throws when the response
                     // holds no result.
                     PacketResponse result_send = TaxApiService.Instance.TaxApis.SendInvoices(inv_sample, null).Body.Result.First();
                     PacketResponse packetResponse = result_send;
                     string temp = packetResponse.Uid;
 
-                    Json_Result = packetResponse.ReferenceNumber;
+                    send_refID = packetResponse.ReferenceNumber;
 
                     // The reference number saved here is the send_refID that estelam later
                     // queries.
-                    DB_Operation.Sended_factor(refrence_ID, factor_ID, tax_id, Json_Result, "Success" , Sended_status);
+                    DB_Operation.Sended_factor(factor_info_ID, factor_ID, tax_id, send_refID, "Success" , Sended_status);
                    
                 }
                 catch (Exception ex)

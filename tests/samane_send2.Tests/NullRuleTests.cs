@@ -28,9 +28,9 @@ namespace samane_send2.Tests
         [InlineData("NULL", "0")]
         [InlineData("12.5", "12.5")]
         [InlineData("700", "700")]
-        public void ISNULLthenZiro_gives_zero_for_blank_and_null_and_keeps_numbers(string text, string expected)
+        public void ISNULLthenZero_gives_zero_for_blank_and_null_and_keeps_numbers(string text, string expected)
         {
-            Assert.Equal(expected, System_Operation.ISNULLthenZiro(text));
+            Assert.Equal(expected, System_Operation.ISNULLthenZero(text));
         }
     }
 }
