@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace samane_send2;
 
 internal class Connection_info

@@ -1,10 +1,7 @@
-using System.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace samane_send2
 {
@@ -61,7 +58,7 @@ namespace samane_send2
 				if(args.Length > 1)
 				{
 					
-					Connection_info.operation_selector = Convert.ToInt16( args[1].ToString() );
+					Connection_info.operation_selector = Convert.ToInt16( args[1] );
 				}
 			
 

@@ -33,7 +33,7 @@ namespace samane_send2
         /// </summary>
         public static string Persian_calendar(DateTime tarikh_miladi)
         {
-            System.Globalization.PersianCalendar pc = new System.Globalization.PersianCalendar();
+            PersianCalendar pc = new PersianCalendar();
             string gun;
             if (pc.GetDayOfMonth(tarikh_miladi) < 10)
             {
@@ -86,7 +86,7 @@ namespace samane_send2
         public static string ISNULLthennull(string t)
         {
             string ret = null;
-            int length = (t.ToString()).Trim().Length;
+            int length = t.Trim().Length;
 
             if (t.ToLower().Equals("null") == false && length > 0)
                 ret = t;
@@ -101,7 +101,7 @@ namespace samane_send2
         public static string ISNULLthenZero(string t = "")
         {
             string ret = "0";
-            int length = (t.ToString()).Trim().Length;
+            int length = t.Trim().Length;
 
             t = t.ToLower();
             if (length != 0 && t.Equals("null") == false)
@@ -114,7 +114,7 @@ namespace samane_send2
             {
                 try
                 {
-                    System.Convert.ToDecimal(ret);
+                    Convert.ToDecimal(ret);
                 }
                 catch
                 {
@@ -134,7 +134,7 @@ namespace samane_send2
             TokenModel token = null;
             try
             {
-                TaxApiService.Instance.Init(Connection_info.StationID, new Pkcs8SignatoryConfig(Path.Combine(System.Windows.Forms.Application.StartupPath, "key.DLL"), null), new NormalProperties(ClientType.StandAlone, ""), Connection_info.Api_url, null, null);
+                TaxApiService.Instance.Init(Connection_info.StationID, new Pkcs8SignatoryConfig(Path.Combine(Application.StartupPath, "key.DLL"), null), new NormalProperties(ClientType.StandAlone, ""), Connection_info.Api_url, null, null);
                 TaxApiService.Instance.TaxApis.GetServerInformation();
                 token = TaxApiService.Instance.TaxApis.RequestToken();
             }
@@ -175,7 +175,7 @@ namespace samane_send2
         {
 
             DataTable dt;
-            DB_Operation.Read_Sendinfo(out dt, read_ID_list(Path.Combine(System.Windows.Forms.Application.StartupPath, "ID.DLL")), olgo);
+            DB_Operation.Read_Sendinfo(out dt, read_ID_list(Path.Combine(Application.StartupPath, "ID.DLL")), olgo);
 
             int tbl_factor_info_ID = 0, factorID = 0;
 
@@ -187,8 +187,8 @@ namespace samane_send2
             foreach (DataRow row in dt.Rows)
             {
                 send_refID = row["send_refID"].ToString().Trim();
-                factorID = System.Convert.ToInt32(row["factor_header"].ToString());
-                tbl_factor_info_ID = System.Convert.ToInt32(row["ID"].ToString());
+                factorID = Convert.ToInt32(row["factor_header"].ToString());
+                tbl_factor_info_ID = Convert.ToInt32(row["ID"].ToString());
                 var result = TaxApiService.Instance.TaxApis.InquiryByReferenceId(new List<string> { send_refID });
 
 
@@ -275,7 +275,7 @@ namespace samane_send2
                        // The accepted-invoice count lives under the current user's key
                        // Registry_path+StationID, in a value named after the station. Every SUCCESS result
                        // read here adds one to the stored value.
-                       RegistryKey count = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Connection_info.Registry_path + Connection_info.StationID);
+                       RegistryKey count = Registry.CurrentUser.CreateSubKey(Connection_info.Registry_path + Connection_info.StationID);
                         Connection_info.counter = Convert.ToInt32(count.GetValue(Connection_info.StationID, 0)) + 1;
                         count.SetValue(Connection_info.StationID, Connection_info.counter);
                         count.Close();
@@ -335,9 +335,7 @@ namespace samane_send2
             // UTC+03:30 gives 12,600,000 ms less than UTC midnight of the same day.
             DateTimeOffset dateTimeOffset = new DateTimeOffset(dt);
 
-            var tt = dateTimeOffset.ToUnixTimeMilliseconds();
-
-            return tt;
+            return dateTimeOffset.ToUnixTimeMilliseconds();
         }
 
         /// <summary>
@@ -366,9 +364,7 @@ namespace samane_send2
 
 
             Serial_number = DB_Operation.serial_generator();
-            string taxID_Base;
-            taxID_Base = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(Connection_info.StationID, Convert.ToInt64(Serial_number), dt);
-            TaxID = taxID_Base;
+            TaxID = TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(Connection_info.StationID, Serial_number, dt);
 
             // Convert.ToInt32 throws OverflowException for serials above int.MaxValue.
             DB_Operation.insert_TAXID(factorID, TaxID, out factor_info_ID, Factor_DATE, olgo, Convert.ToInt32(Serial_number), indatim);
@@ -389,7 +385,7 @@ namespace samane_send2
             {
                 return;
             }
-            string id_list = read_ID_list(Path.Combine(System.Windows.Forms.Application.StartupPath, "ID.DLL"));
+            string id_list = read_ID_list(Path.Combine(Application.StartupPath, "ID.DLL"));
 
             // استخراج اطلاعات هدر و بدنه فاکتورهای موردنظر
 
@@ -490,11 +486,10 @@ namespace samane_send2
                     // throws if factor_no is DBNull or not an int column.
                     var result = from myRow in dt_body_proccess.AsEnumerable()
                                  where myRow.Field<int>("factor_no") ==
-                                     Convert.ToInt32(Convert.ToInt32(ISNULLthenZero(header_row["factorID"].ToString())))
+                                     Convert.ToInt32(ISNULLthenZero(header_row["factorID"].ToString()))
                                  select myRow;
 
                     // AsDataView throws PlatformNotSupportedException under Mono: the rows are read from result itself.
-                    var dd = result.Count();
                     List<InvoiceBodyDto> inv_body = new List<InvoiceBodyDto>();
                     foreach (DataRow row in result)
                     {
@@ -537,16 +532,12 @@ namespace samane_send2
                         }
                     };
 
-                    var send_refID = "Ref";
-
                     // Get_taxID has already stored the tax ID before this call, so a send that
                     // throws leaves that stored row in place. First() throws when the response
                     // holds no result.
                     PacketResponse result_send = TaxApiService.Instance.TaxApis.SendInvoices(inv_sample, null).Body.Result.First();
-                    PacketResponse packetResponse = result_send;
-                    string temp = packetResponse.Uid;
 
-                    send_refID = packetResponse.ReferenceNumber;
+                    string send_refID = result_send.ReferenceNumber;
 
                     // The reference number saved here is the send_refID that estelam later
                     // queries.

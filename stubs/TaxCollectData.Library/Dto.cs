@@ -118,7 +118,6 @@ namespace TaxCollectData.Library.Dto.Transfer
 
     public class PacketResponse
     {
-        public string Uid { get; set; }
         public string ReferenceNumber { get; set; }
     }
 
