@@ -1,8 +1,6 @@
 using System.Data.SqlClient;
 using System.Data;
-using System.Data.SqlTypes;
 using Microsoft.Win32;
-using TaxCollectData.Library;
 
 namespace samane_send2
 {
@@ -132,7 +130,7 @@ namespace samane_send2
 
             SqlConnection Trans_Conn = New_connection();
 
-            SqlDataAdapter da = new("SELECT * FROM [dbo].[tbl_factor_info] WHERE ( ( [factor_type] = " + olgo.ToString() + " ) AND    ([factor_header] IN (select * from [dbo].[fnStringList2Table] (@factorID)))) order by [ID] desc  ", New_connection());
+            SqlDataAdapter da = new("SELECT * FROM [dbo].[tbl_factor_info] WHERE ( ( [factor_type] = " + olgo.ToString() + " ) AND    ([factor_header] IN (select * from [dbo].[fnStringList2Table] (@factorID)))) order by [ID] desc  ", Trans_Conn);
             da.SelectCommand.Parameters.AddWithValue("@factorID", factorID ?? string.Empty);
 
             INFO_LIST = new();
@@ -268,7 +266,7 @@ namespace samane_send2
 
             SqlDataAdapter da = new("Delete From [dbo].[factor_serial] ;  " +
                 " INSERT INTO [dbo].[factor_serial] ([rr]) VALUES  (null)  " +
-                "select @@IDENTITY as serial", New_connection());
+                "select @@IDENTITY as serial", Trans_Conn);
 
 
 
@@ -299,7 +297,7 @@ namespace samane_send2
 
             SqlDataAdapter da = new SqlDataAdapter("DELETE FROM [dbo].[tbl_factor_info] Where factor_header = @factor_header AND   factor_type = @factor_type AND tarikh <> @tarikh AND ((ISNULL([ask_status],'0') <>'SUCCESS') AND (ISNULL([ask_status],'0') <> 'IN_PROGRESS') ) ;  " +
                 " INSERT INTO [dbo].[tbl_factor_info] ([send_taxID],[factor_type],[factor_header],[tarikh],[olgo],[serial_number],[indatim],[Send_type]) VALUES  (@send_taxID,@factor_type,@factor_header,@tarikh,@olgo,@serial_number,@indatim ,@Send_type)  " +
-                "select @@IDENTITY as refrenceID", New_connection());
+                "select @@IDENTITY as refrenceID", Trans_Conn);
             da.SelectCommand.Parameters.AddWithValue("@send_taxID",TaxID);
 
             da.SelectCommand.Parameters.AddWithValue("@factor_header", factorID);
