@@ -23,10 +23,10 @@ namespace samane_send2
 
 
 
-		private void Read_Setting(string arg)
+		private void Read_Setting(string fname)
 		{
 
-			List<string> strings = File.ReadLines(arg).ToList();
+			List<string> strings = File.ReadLines(fname).ToList();
 
 		
 

@@ -389,10 +389,10 @@ namespace samane_send2
 
             // استخراج اطلاعات هدر و بدنه فاکتورهای موردنظر
 
-            DB_Operation.Read_factor_data(out DataTable dt_header_proccess, out DataTable dt_body_proccess, id_list);
+            DB_Operation.Read_factor_data(out DataTable dt_header_process, out DataTable dt_body_process, id_list);
 
 
-            foreach (DataRow header_row in dt_header_proccess.Rows)
+            foreach (DataRow header_row in dt_header_process.Rows)
             {
                 try
                 {
@@ -484,7 +484,7 @@ namespace samane_send2
 
                     // Body lines belong to a header when factor_no equals its factorID. Field<int>
                     // throws if factor_no is DBNull or not an int column.
-                    var result = from myRow in dt_body_proccess.AsEnumerable()
+                    var result = from myRow in dt_body_process.AsEnumerable()
                                  where myRow.Field<int>("factor_no") ==
                                      Convert.ToInt32(ISNULLthenZero(header_row["factorID"].ToString()))
                                  select myRow;
@@ -523,7 +523,7 @@ namespace samane_send2
                         };
                         inv_body.Add(addrow);
                     }
-                    var inv_sample = new List<InvoiceDto>
+                    var inv_list = new List<InvoiceDto>
                     {
                         new InvoiceDto
                         {
@@ -535,7 +535,7 @@ namespace samane_send2
                     // Get_taxID has already stored the tax ID before this call, so a send that
                     // throws leaves that stored row in place. First() throws when the response
                     // holds no result.
-                    PacketResponse result_send = TaxApiService.Instance.TaxApis.SendInvoices(inv_sample, null).Body.Result.First();
+                    PacketResponse result_send = TaxApiService.Instance.TaxApis.SendInvoices(inv_list, null).Body.Result.First();
 
                     string send_refID = result_send.ReferenceNumber;
 
