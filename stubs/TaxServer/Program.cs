@@ -65,7 +65,7 @@ void Handle(HttpListenerContext context)
             if (errors.Count == 0)
                 accepted.Add(clientId + " " + (string)invoice["Header"]["Taxid"]);
             invoices[reference] = (clientId, errors.Count == 0 ? "SUCCESS" : "FAILED", new JsonObject { ["error"] = errors, ["warning"] = new JsonArray() });
-            result.Add(new JsonObject { ["uid"] = Guid.NewGuid().ToString(), ["referenceNumber"] = reference });
+            result.Add(new JsonObject { ["referenceNumber"] = reference });
         }
         Reply(context, 200, new JsonObject { ["result"] = result });
     }
